@@ -304,7 +304,7 @@ namespace CMAppSync
             ThreadPool.QueueUserWorkItem(state =>
             {
                 string MyPath = Path.GetDirectoryName(Application.ExecutablePath);
-                string UpdatePath = String.Format(@"{0}\Update\", MyPath);
+                string UpdatePath = Path.Combine(MyPath, "Update") + Path.DirectorySeparatorChar;
                 UpdateApplication(MyPath, UpdatePath);
             });
         }
@@ -312,7 +312,7 @@ namespace CMAppSync
         public void UpdateApplicationSync()
         {
             string MyPath = Path.GetDirectoryName(Application.ExecutablePath);
-            string UpdatePath = String.Format(@"{0}\Update\", MyPath);
+            string UpdatePath = Path.Combine(MyPath, "Update") + Path.DirectorySeparatorChar;
             UpdateApplication(MyPath, UpdatePath);
         }
 
