@@ -468,7 +468,7 @@ namespace CMAppSync
                     if (!IsInsideDirectory(AppDirectory, LocalPath))
                         continue;
 
-                    if (FI.FileName.EndsWith("exe.config", StringComparison.CurrentCultureIgnoreCase)
+                    if ((FI.FileName.EndsWith("exe.config", StringComparison.CurrentCultureIgnoreCase) && !File.Exists(LocalPath))
                         || !FI.FileName.EndsWith(".config", StringComparison.CurrentCultureIgnoreCase))
                     {
                         // Never overwrite the local database..

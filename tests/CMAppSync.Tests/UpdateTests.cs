@@ -21,10 +21,11 @@ namespace CMAppSync.Tests
             {
                 Assert.True(new ApplicationSync().UpdateAvailable(Server.Url, App, Update));
 
-                // A plain .config and the .sdf database are not counted
-                foreach (string Name in new[] { "app.exe", "app.exe.config", Path.Combine("sub", "data.txt") })
+                // A local .config, exe.config too, is kept by FetchUpdate and not counted; nor is the .sdf database
+                foreach (string Name in new[] { "app.exe", Path.Combine("sub", "data.txt") })
                     WriteApp(Name, "release " + Name);
                 WriteApp("local.config", "mine");
+                WriteApp("app.exe.config", "mine");
                 Assert.False(new ApplicationSync().UpdateAvailable(Server.Url, App, Update));
             }
         }
