@@ -540,7 +540,7 @@ namespace CMAppSync
                         {
                             patch = RenameObfuscatedPatchFile(patch);
 
-                            if (string.IsNullOrEmpty(patch))
+                            if (string.IsNullOrEmpty(patch) || patch.EndsWith(".CONFIG", StringComparison.OrdinalIgnoreCase))
                                 continue;
                         }
 
