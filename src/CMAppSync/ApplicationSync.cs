@@ -245,6 +245,11 @@ namespace CMAppSync
 
                             UpdateSuccess = true;
                         }
+                        else
+                        {
+                            UpdateSuccess = false;
+                            break;
+                        }
                     }
                 }
 

@@ -48,6 +48,16 @@ namespace CMAppSync.Tests
             using (FolderServer Server = new FolderServer(Distro))
             {
                 Url = Server.Url;
+
+                // A file that can't be fetched leaves the update not ready
+                string Config = Path.Combine(Distro, "1.0", "app.exe.config");
+                File.Move(Config, Config + ".away");
+                Sync.FetchUpdate(Url, App, Update);
+                Assert.False(Ready);
+                Assert.StartsWith("Unable to fetch file from server " + Url + "1.0/app.exe.config", Assert.Single(Errors));
+                File.Move(Config + ".away", Config);
+                Errors.Clear();
+
                 Sync.FetchUpdate(Url, App, Update);
             }
 
