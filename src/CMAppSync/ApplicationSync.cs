@@ -63,7 +63,7 @@ namespace CMAppSync
                 {
                     VersionSchema.FileInfoRow HC = FileInfo.NewFileInfoRow();
                     HC.id = id;
-                    HC.FileName = FilePath.Substring(BuildDirectory.Length + 1);
+                    HC.FileName = FilePath.Substring(BuildDirectory.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                     HC.md5Checksum = md5HashForFile(FilePath);
                     HC.RelativePath = Version + "\\";
                     HC.UUID = Guid.NewGuid().ToString();

@@ -24,6 +24,10 @@ namespace CMAppSync.Tests
                 XmlNode Row = Doc.SelectSingleNode("//FileInfo[FileName='" + Data + "']");
                 Assert.Equal(Convert.ToBase64String(MD5.Create().ComputeHash(File.ReadAllBytes(Path.Combine(Build, Data)))), Row["md5Checksum"].InnerText);
             }
+
+            // A build folder given with a trailing separator gives the same names
+            new ApplicationSync { DistroPath = Distro, Version = "1.0" }.MakeVersionXML(Build + Path.DirectorySeparatorChar);
+            Assert.Equal("release " + Data, File.ReadAllText(Path.Combine(Distro, "1.0", Data)));
         }
     }
 }
