@@ -124,7 +124,7 @@ namespace CMAppSync
 
         public string FileDateTime(string FilePath)
         {
-            return File.GetLastWriteTime(FilePath).ToString(ApplicationSync.FileDateFormat);
+            return File.GetLastWriteTime(FilePath).ToString(ApplicationSync.FileDateFormat, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public void DownloadUpdate()
