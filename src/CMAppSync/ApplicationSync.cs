@@ -211,8 +211,11 @@ namespace CMAppSync
                         if (!Directory.Exists(Path.GetDirectoryName(DestPath)))
                             Directory.CreateDirectory(Path.GetDirectoryName(DestPath));
 
-                        if (File.Exists(DestPath) && (LocalMD5.CompareTo(md5HashForFile(DestPath)) == 0))
+                        if (File.Exists(DestPath) && (FI.md5Checksum.CompareTo(md5HashForFile(DestPath)) == 0))
+                        {
+                            UpdateSuccess = true;
                             continue;
+                        }
 
                         // get the file from the webRequest..
                         byte[] buffer = FetchFileFromServer(BaseURL + strVersionId + "/" + FI.FileName.Replace('\\', '/'));
