@@ -329,7 +329,7 @@ namespace CMAppSync
             UpdateBooter();
 
             // Get the boot file..
-            string BootPath = String.Format("{0}-boot.exe",Path.GetFileNameWithoutExtension(Application.ExecutablePath));
+            string BootPath = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), String.Format("{0}-boot.exe",Path.GetFileNameWithoutExtension(Application.ExecutablePath)));
             if (!File.Exists(BootPath))
                 return;
 
