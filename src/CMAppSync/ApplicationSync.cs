@@ -357,6 +357,7 @@ namespace CMAppSync
             }
 
             string[] UpdateFiles = Directory.GetFiles(UpdateDirectory, "*.*", SearchOption.AllDirectories);
+            bool CopyFailed = false;
             foreach (string UpdateFile in UpdateFiles)
             {
                 FileSecurity fileSecurity = null;
@@ -376,16 +377,18 @@ namespace CMAppSync
                 }
                 catch (Exception e)
                 {
+                    CopyFailed = true;
                     OnErrorMessage(string.Format(Resources.Could_not_copy_0, UpdateFile));
                     OnErrorMessage(e.Message);
                     OnErrorMessage(e.StackTrace);
                 }
             }
 
-            // Cleanup..
+            // Cleanup, keeping the update when a file could not be copied..
             try
             {
-                Directory.Delete(UpdateDirectory, true);
+                if (!CopyFailed)
+                    Directory.Delete(UpdateDirectory, true);
             }
             catch (Exception e)
             {
