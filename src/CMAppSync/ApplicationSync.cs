@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
@@ -174,7 +173,6 @@ namespace CMAppSync
             bool HavePatches = false;
             using (VersionSchema.FileInfoDataTable FileInfo = new VersionSchema.FileInfoDataTable())
             {
-                WebRequest webRequest = WebRequest.Create(String.Format("{0}/{1}", BaseURL, VersionFileName));
                 FileInfo.ReadXml(versionFileStream);
 
                 foreach (DataRow DR in FileInfo.Rows)
@@ -360,14 +358,11 @@ namespace CMAppSync
             bool CopyFailed = false;
             foreach (string UpdateFile in UpdateFiles)
             {
-                FileSecurity fileSecurity = null;
-
                 try
                 {
                     string TempFile = UpdateFile.Substring(UpdateDirectory.Length);
 
                     string DestinationFile = Path.Combine(ApplicationDirectoy, TempFile);
-                    FileInfo destinationInfo = new FileInfo(DestinationFile);
 
                     if (File.Exists(DestinationFile) && !DestinationFile.Equals(Application.ExecutablePath))
                         File.Delete(DestinationFile);
@@ -468,7 +463,6 @@ namespace CMAppSync
             // Then call the update file for each of them..
             using (VersionSchema.FileInfoDataTable FileInfo = new VersionSchema.FileInfoDataTable())
             {
-                WebRequest webRequest = WebRequest.Create(String.Format("{0}/{1}", BaseUrl, "version.xml"));
                 FileInfo.ReadXml(versionFileStream);
 
                 foreach (DataRow DR in FileInfo.Rows)
