@@ -586,8 +586,6 @@ namespace CMAppSync
 
         private string RenameObfuscatedPatchFile(string patch)
         {
-            string patchFileName;
-
             string[] obfuscatedFileEndings = new string[] { "_BAT", "_CONFIG" };
 
             string patchName = Path.GetFileNameWithoutExtension(patch);
@@ -605,10 +603,8 @@ namespace CMAppSync
                     string newPath = Path.Combine(path, correctedPatchFileName);
 
                     File.Copy(patch, newPath, true);
-                    
-                    patchFileName = newPath;
 
-                    return patchFileName;
+                    return newPath;
                 }
             }
 
@@ -631,14 +627,12 @@ namespace CMAppSync
 
         private bool PreviouslyApplied(string patch)
         {
-            string patchName;
-            
             string patchesDirectory = Path.GetDirectoryName(patch);
             string patchLogFile = Path.Combine(patchesDirectory, "PATCH.LOG");
 
             if (File.Exists(patchLogFile))
             {
-                patchName = Path.GetFileName(patch);
+                string patchName = Path.GetFileName(patch);
                 string[] appliedPatches = File.ReadAllLines(patchLogFile);
 
                 foreach (var line in appliedPatches)
