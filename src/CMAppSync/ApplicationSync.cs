@@ -60,19 +60,19 @@ namespace CMAppSync
                 // Fill version.xml
                 foreach (string FilePath in Files)
                 {
-                    VersionSchema.FileInfoRow HC = FileInfo.NewFileInfoRow();
-                    HC.id = id;
-                    HC.FileName = FilePath.Substring(BuildDirectory.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-                    HC.md5Checksum = md5HashForFile(FilePath);
-                    HC.RelativePath = Version + "\\";
-                    HC.UUID = Guid.NewGuid().ToString();
-                    HC.DateTime = FileDateTime(FilePath);
-                    FileInfo.AddFileInfoRow(HC);
+                    VersionSchema.FileInfoRow FI = FileInfo.NewFileInfoRow();
+                    FI.id = id;
+                    FI.FileName = FilePath.Substring(BuildDirectory.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                    FI.md5Checksum = md5HashForFile(FilePath);
+                    FI.RelativePath = Version + "\\";
+                    FI.UUID = Guid.NewGuid().ToString();
+                    FI.DateTime = FileDateTime(FilePath);
+                    FileInfo.AddFileInfoRow(FI);
                     id++;
 
                     // Copy file to distro source
                     string DestPath = Path.Combine(DistroPath, Version);
-                    DestPath = Path.Combine(DestPath, HC.FileName);
+                    DestPath = Path.Combine(DestPath, FI.FileName);
 
                     string DestDir = Path.GetDirectoryName(DestPath);
 
