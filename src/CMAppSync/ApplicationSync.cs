@@ -236,9 +236,9 @@ namespace CMAppSync
                                 OnErrorMessage(e.Message);
                             }
 
-                            string Md51 = md5HashForFile(DestPath);
+                            string DestMD5 = md5HashForFile(DestPath);
 
-                            if (FI.md5Checksum.CompareTo(Md51) != 0)
+                            if (FI.md5Checksum.CompareTo(DestMD5) != 0)
                             {
                                 UpdateSuccess = false;
                                 break;
