@@ -558,8 +558,8 @@ namespace CMAppSync
                             
                             Process process = Process.Start(processInfo);
 
-                            bool patchTimedOut = process.WaitForExit(60000);
-                            if (!patchTimedOut)
+                            bool patchCompleted = process.WaitForExit(60000);
+                            if (!patchCompleted)
                             {
                                 OnErrorMessage(string.Format(Resources.Could_not_verify_patch_completion_0, patch));
                             }
