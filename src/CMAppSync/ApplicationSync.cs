@@ -360,9 +360,9 @@ namespace CMAppSync
             {
                 try
                 {
-                    string TempFile = UpdateFile.Substring(UpdateDirectory.Length);
+                    string RelativePath = UpdateFile.Substring(UpdateDirectory.Length);
 
-                    string DestinationFile = Path.Combine(ApplicationDirectoy, TempFile);
+                    string DestinationFile = Path.Combine(ApplicationDirectoy, RelativePath);
 
                     if (File.Exists(DestinationFile) && !DestinationFile.Equals(Application.ExecutablePath))
                         File.Delete(DestinationFile);
